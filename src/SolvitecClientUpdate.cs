@@ -299,8 +299,8 @@ public static class SolvitecClientUpdate
             {
                 // Only a whole-archive download resumes from an existing partial file.
                 // Single-member ranges always start over.
-                bool manifest = first == 0 && bytes == release.archive.bytes;
-                long existing = manifest && File.Exists(target) ? new FileInfo(target).Length : 0;
+                bool wholeArchive = first == 0 && bytes == release.archive.bytes;
+                long existing = wholeArchive && File.Exists(target) ? new FileInfo(target).Length : 0;
                 // Example: for a 1000-byte archive, an existing 400 bytes resumes at byte 400 and
                 // needs 600 more.
                 if (existing >= bytes) existing = 0; // Never accept an oversized partial archive.
