@@ -173,11 +173,11 @@ public static class SolvitecClientUpdate
 
     public static SolvitecLaunchPlan InstalledPlan(string root)
     {
-        Exception firstProblem = null;
+        Exception lastProblem = null;
         List<string> candidates = new List<string>();
         // If the active pointer is unreadable, the failure is recorded and the previous version,
         // then the root, are tried in turn.
-        try { candidates.Add(ActiveRoot(root)); } catch (IOException e) { firstProblem = e; }
+        try { candidates.Add(ActiveRoot(root)); } catch (IOException e) { lastProblem = e; }
         string previousPointer = Path.Combine(StateRoot(root), "active.txt.previous");
         GuardPath(previousPointer);
         if (File.Exists(previousPointer))
@@ -189,9 +189,9 @@ public static class SolvitecClientUpdate
         foreach (string candidate in candidates)
         {
             try { return PlanAt(root, candidate); }
-            catch (Exception exception) { if (!(exception is IOException || exception is UnauthorizedAccessException)) throw; firstProblem = exception; }
+            catch (Exception exception) { if (!(exception is IOException || exception is UnauthorizedAccessException)) throw; lastProblem = exception; }
         }
-        throw new IOException("The installed client needs to be downloaded or repaired.", firstProblem);
+        throw new IOException("The installed client needs to be downloaded or repaired.", lastProblem);
     }
 
     private static SolvitecLaunchPlan PlanAt(string root, string active)
