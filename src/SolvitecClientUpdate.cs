@@ -18,7 +18,7 @@ public static class SolvitecClientUpdate
     /// <summary>
     /// The JSON limits cap both the parsed size and the nesting depth of untrusted text.
     /// </summary>
-    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = SolvitecClientUpdate.MaxManifest, RecursionLimit = 32 };
+    private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = MaxManifest, RecursionLimit = 32 };
     public const long MaxExpanded = 1610612736L; // 1.5 GB
     private const int MaxManifest = 8388608;
 
@@ -85,7 +85,7 @@ public static class SolvitecClientUpdate
     public static Uri AssetUri(string text, string version)
     {
         Uri uri;
-        // Absolute ID construction prevents sibling paths or traversal from
+        // Absolute URI construction prevents sibling paths or traversal from
         // becoming acceptable through a prefix comparison.
         Uri trusted = new Uri("https://client-host.example/client/alpha/manifest.json");
         // The path must equal the exact asset path for this version, so any other file on the same
@@ -380,14 +380,14 @@ public static class SolvitecClientUpdate
                     continue;
                 }
                 // The upper 16 bits of the external attributes hold a Unix mode, where type 0xA000
-                // is a symbolic link. Bit 0x400 is the Windows reparse-point attribute.
+                // is a symbolic link. The Windows reparse-point attribute marks a link as well.
                 int type = entry.ExternalAttributes >> 16 & 0xF000;
-                if (type == 0xA000 || (entry.ExternalAttributes & 0x400) != 0) throw new IOException("Linked archive members are not allowed.");
-                SolvitecUpdateFile file; string destination;
+                if (type == 0xA000 || (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0) throw new IOException("Linked archive members are not allowed.");
+                SolvitecUpdateFile file;
                 // Each entry may appear once and must match its indexed size and compressed size.
                 if (!extracted.Add(relative) || !expected.TryGetValue(relative, out file) || entry.Length != file.bytes || entry.CompressedLength != file.compressedBytes)
                     throw new IOException("The archive differs from its signed file index.");
-                destination = SafePath(stage, relative);
+                string destination = SafePath(stage, relative);
                 // Files left complete by an earlier interrupted run are not extracted again.
                 if (!Matches(destination, file)) using (Stream input = entry.Open())
                     CopyBounded(input, destination, file, worker);
